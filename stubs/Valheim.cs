@@ -1,5 +1,5 @@
 // Stand-in for Valheim's networking, inventory and chest classes: only what SharedStorageLedger and the host in stubs/Host use.
-// A server and its clients talk over UDP on the loopback address; a client connects by its first datagram and learns the server's uid from the answer.
+// Server and clients talk over UDP on the loopback address; a client learns the server's uid from its answer.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -36,7 +36,7 @@ public sealed class ZRoutedRpc{
  public void InvokeRoutedRPC(long target,string name,params object[] parameters){net.Send(target,name+"\t"+parameters[0]);}
  public void Deliver(){foreach(string[] fields in net.Receive())if(handlers.TryGetValue(fields[2],out Action<long,string> handler))handler(long.Parse(fields[0]),fields[3]);}
 }
-public class ItemDrop:MonoBehaviour{public sealed class ItemData{public GameObject m_dropPrefab;public int m_stack;}}
+public class ItemDrop{public sealed class ItemData{public GameObject m_dropPrefab;public int m_stack;}}
 public sealed class Inventory{
  readonly List<ItemDrop.ItemData> items=new List<ItemDrop.ItemData>();
  public List<ItemDrop.ItemData> GetAllItems(){return items;}

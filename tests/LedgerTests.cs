@@ -8,8 +8,9 @@ public class LedgerTests{
  static readonly string Row=LedgerProtocol.Encode(Id,1700000000,"-5:12","Wood",20);
  [Fact]public void ValidChecksEveryField(){
   Assert.True(LedgerProtocol.Valid(Row));
-  foreach(string bad in new[]{null,Row+"\tx",Id.ToUpper()+Row.Substring(32),Id+"\t0\t-5:12\tWood\t1",Id+"\t1\t5\tWood\t1",Id+"\t1\t1:2\tWo od\t1",Id+"\t1\t1:2\tWood\t0",Id+"\t1\t1:2\tWood\t10000001",Id+"\t1\t1:2\tWood\t-10000001",Id+"\t1\t1:2\t"+new string('W',101)+"\t1"})Assert.False(LedgerProtocol.Valid(bad));
-  Assert.True(LedgerProtocol.Valid(Id+"\t1\t1:2\tWood\t-10000000"));
+  string at=Id+"\t1\t1:2\t";
+  foreach(string bad in new[]{null,Row+"\tx",Id.ToUpper()+Row.Substring(32),Id+"\t0\t-5:12\tWood\t1",Id+"\t1\t5\tWood\t1",at+"Wo od\t1",at+"Wood\t0",at+"Wood\t10000001",at+"Wood\t-10000001",at+new string('W',101)+"\t1"})Assert.False(LedgerProtocol.Valid(bad));
+  Assert.True(LedgerProtocol.Valid(at+"Wood\t-10000000"));
  }
  [Fact]public void DifferenceSignsAddedAndRemovedItems(){
   var result=LedgerProtocol.Difference(new Dictionary<string,int>{{"Wood",5},{"Stone",2}},new Dictionary<string,int>{{"Wood",3},{"Coins",7}});
