@@ -41,7 +41,7 @@ public sealed class SharedStorageLedger:BaseUnityPlugin{
  void OnWelcome(long sender,string worldId){
   try{if(IsServer||sender!=serverPeer||!long.TryParse(worldId,out _))return;if(world!=worldId){
   string pendingFile=Path.Combine(directory,"pending-"+worldId+".tsv");var items=new List<string>();
-  if(File.Exists(pendingFile)){if(new FileInfo(pendingFile).Length>4194304)throw new IOException("Pending ledger too large");foreach(string row in File.ReadAllLines(pendingFile)){if(!LedgerProtocol.Valid(row))throw new IOException("Invalid pending ledger; preserve for diagnosis");if(items.Count>=10000)throw new IOException("Pending queue exceeds limit");items.Add(row);}}
+  if(File.Exists(pendingFile)){if(new FileInfo(pendingFile).Length>4194304)throw new IOException("Pending ledger too large");foreach(string row in File.ReadAllLines(pendingFile)){if(!LedgerProtocol.Valid(row))throw new IOException("Invalid pending ledger; preserve for diagnosis");if(items.Count>=LedgerProtocol.MaxPending)throw new IOException("Pending queue exceeds limit");items.Add(row);}}
   pending.Clear();pending.AddRange(items);pendingPath=pendingFile;world=worldId;Logger.LogInfo("Shared storage connected; pending events="+pending.Count);}ready=true;}
   catch(Exception ex){ready=false;Fail(ex);}
  }
@@ -62,7 +62,7 @@ public sealed class SharedStorageLedger:BaseUnityPlugin{
   int before=pending.Count;
   foreach(KeyValuePair<string,int> pair in LedgerProtocol.Difference(scope.before,Count(scope.container.GetInventory()))){
    if(pair.Value==0||!LedgerProtocol.Item.IsMatch(pair.Key))continue;
-   if(pending.Count>=10000)throw new IOException("Pending queue full; collection incomplete");pending.Add(LedgerProtocol.Encode(Guid.NewGuid().ToString("N"),LedgerProtocol.Now(),scope.id,pair.Key,pair.Value));
+   if(pending.Count>=LedgerProtocol.MaxPending)throw new IOException("Pending queue full; collection incomplete");pending.Add(LedgerProtocol.Encode(Guid.NewGuid().ToString("N"),LedgerProtocol.Now(),scope.id,pair.Key,pair.Value));
   }
   if(pending.Count!=before)SavePending();
  }
