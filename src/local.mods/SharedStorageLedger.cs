@@ -96,13 +96,13 @@ public static class LedgerProtocol{
 public sealed class LedgerJournal{
  const int MaxBytes=64*1024*1024;
  readonly string path;readonly HashSet<string> seen=new HashSet<string>();
- static bool Sid(string value){return Regex.IsMatch(value,@"\A[0-9]{17}\z");}
+ static bool ValidSid(string value){return Regex.IsMatch(value,@"\A[0-9]{17}\z");}
  public LedgerJournal(string path){this.path=path;if(!File.Exists(path))File.WriteAllText(path,"");if(new FileInfo(path).Length>MaxBytes)throw new IOException("Ledger exceeds 64 MiB; archive before continuing");
   using(var file=new FileStream(path,FileMode.Open,FileAccess.ReadWrite,FileShare.Read)){long length=file.Length;if(length>0){file.Position=length-1;if(file.ReadByte()!='\n'){using(var copy=new FileStream(path+".partial-"+DateTime.UtcNow.Ticks,FileMode.CreateNew)){file.Position=0;file.CopyTo(copy);}while(length>0){file.Position=--length;if(file.ReadByte()=='\n'){length++;break;}}file.SetLength(length);file.Flush(true);}}}
-  foreach(string row in File.ReadLines(path)){string[] fields=row.Split('\t');long world;if(fields.Length!=7||!long.TryParse(fields[0],out world)||!Sid(fields[1])||!LedgerProtocol.Valid(String.Join("\t",fields,2,5)))throw new IOException("Invalid journal row; preserve for diagnosis");seen.Add(fields[0]+":"+fields[1]+":"+fields[2]);}
+  foreach(string row in File.ReadLines(path)){string[] fields=row.Split('\t');long world;if(fields.Length!=7||!long.TryParse(fields[0],out world)||!ValidSid(fields[1])||!LedgerProtocol.Valid(String.Join("\t",fields,2,5)))throw new IOException("Invalid journal row; preserve for diagnosis");seen.Add(fields[0]+":"+fields[1]+":"+fields[2]);}
  }
  public bool Append(long world,string sid,string text){
-  if(!Sid(sid)||!LedgerProtocol.Valid(text))throw new ArgumentException("Invalid ledger event");string key=world+":"+sid+":"+text.Split('\t')[0];if(seen.Contains(key))return false;var bytes=System.Text.Encoding.UTF8.GetBytes(world+"\t"+sid+"\t"+text+"\n");
+  if(!ValidSid(sid)||!LedgerProtocol.Valid(text))throw new ArgumentException("Invalid ledger event");string key=world+":"+sid+":"+text.Split('\t')[0];if(seen.Contains(key))return false;var bytes=System.Text.Encoding.UTF8.GetBytes(world+"\t"+sid+"\t"+text+"\n");
   using(var file=new FileStream(path,FileMode.Append,FileAccess.Write,FileShare.Read)){if(file.Length+bytes.Length>MaxBytes)throw new IOException("Ledger full; events retained on client");file.Write(bytes,0,bytes.Length);file.Flush(true);}seen.Add(key);return true;
  }
 }
